@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+
+namespace Telrevel.Data
+{
+    public class Job
+    {
+        public int Id { get; set; }
+        public Guid MsCrmSiteId { get; set; }
+        public int? StatusId { get; set; }
+        public bool Deleted { get; set; }
+        public string MoneyworksJobSheetId { get; set; }
+        public string Description { get; set; }
+
+        public virtual JobStatus JobStatus { get; set; }
+    }
+
+    public class JobStatus
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int? NextStatusId { get; set; }
+
+        public virtual JobStatus NextJobStatus { get; set; }
+    }
+
+    public class CalendarAppointmentO365
+    {
+        public int Id { get; set; }
+        public int JobId { get; set; }
+        public int UserId { get; set; }
+        public DateTime StartTimestamp { get; set; }
+
+        public virtual User User { get; set; }
+    }
+
+    public class UserJobView
+    {
+        public int Id { get; set; }
+        public int JobId { get; set; }
+        public int UserId { get; set; }
+        public DateTime WhenViewed { get; set; }
+    }
+
+    public class GetJobsResult
+    {
+        public int Id { get; set; }
+        public string MoneyworksJobSheetId { get; set; }
+        public Guid MsCrmSiteId { get; set; }
+        public string Description { get; set; }
+        public string BrandName { get; set; }
+    }
+
+    public partial class TelrevelDataContext
+    {
+        public virtual DbSet<Job> Jobs { get; set; }
+        public virtual DbSet<JobStatus> JobStatus { get; set; }
+        public virtual DbSet<CalendarAppointmentO365> CalendarAppointmentO365 { get; set; }
+        public virtual DbSet<UserJobView> UserJobViews { get; set; }
+
+        public IEnumerable<GetJobsResult> GetJobs(int? userId, bool excludeDeleted)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetGrossProfitHistory(int brandId, string moneyworksJobSheetId, DateTime? asAt)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
