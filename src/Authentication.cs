@@ -167,6 +167,7 @@ namespace Telrevel.AndroidService
                         ExpiresTimestamp = DateTime.Now.AddMilliseconds(TokenLifespanMilliseconds),
                     });
                     database.SaveChanges();
+                    token = replacementToken;
                 }
             }
         }
