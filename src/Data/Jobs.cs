@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 using System.Linq;
 
@@ -10,11 +11,34 @@ namespace Telrevel.Data
         public int Id { get; set; }
         public Guid MsCrmSiteId { get; set; }
         public int? StatusId { get; set; }
+        public int? TypeId { get; set; }
+        public int BrandId { get; set; }
         public bool Deleted { get; set; }
         public string MoneyworksJobSheetId { get; set; }
         public string Description { get; set; }
+        public decimal JobDesignTime { get; set; }
+        public decimal JobPrewireTime { get; set; }
+        public decimal JobFitoffTime { get; set; }
+        public decimal JobProgrammingTime { get; set; }
+        public decimal JobProjectManagementTime { get; set; }
 
+        [ForeignKey("StatusId")]
         public virtual JobStatus JobStatus { get; set; }
+        [ForeignKey("TypeId")]
+        public virtual JobType JobType { get; set; }
+        public virtual Brand Brand { get; set; }
+    }
+
+    public class JobType
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    public class Brand
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     public class JobStatus
@@ -23,6 +47,7 @@ namespace Telrevel.Data
         public string Name { get; set; }
         public int? NextStatusId { get; set; }
 
+        [ForeignKey("NextStatusId")]
         public virtual JobStatus NextJobStatus { get; set; }
     }
 

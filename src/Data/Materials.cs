@@ -8,6 +8,13 @@ namespace Telrevel.Data
     public class Product
     {
         public int Id { get; set; }
+        public string Code { get; set; }
+        public string Description { get; set; }
+        public string Supplier { get; set; }
+        public decimal Cost { get; set; }
+        public decimal Retail { get; set; }
+        public int? BrandId { get; set; }
+        public bool Deleted { get; set; }
     }
 
     public class JobProductStatus
@@ -69,6 +76,7 @@ namespace Telrevel.Data
 
     public partial class TelrevelDataContext
     {
+        public virtual DbSet<Product> Products { get; set; }
         public virtual DbSet<JobProduct> JobProducts { get; set; }
         public virtual DbSet<Quote> Quotes { get; set; }
         public virtual DbSet<QuoteProduct> QuoteProducts { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AA.Common.Helpers;
 using Telrevel.Data;
 using Telrevel.Logic.Enums;
 
@@ -29,14 +30,50 @@ namespace Telrevel.Logic
         public decimal JobProgrammingTime { get; set; }
         public decimal JobProjectManagementTime { get; set; }
 
+        /// <summary>
+        /// The job with its status and type, and its site and account as CRM has them.
+        /// </summary>
         public static Job Get(int jobId)
         {
-            throw new NotImplementedException();
+            Job job;
+            using (var database = new TelrevelDataContext())
+            {
+                job = database.Jobs.Where(j => j.Id == jobId).Select(j => new Job()
+                {
+                    Id = j.Id,
+                    Status = new IdNamePair<int?>() { Id = j.StatusId, Name = j.JobStatus.Name },
+                    Type = new IdNamePair<int?>() { Id = j.TypeId, Name = j.JobType.Name },
+                    SiteId = j.MsCrmSiteId,
+                    MoneyworksJobSheetId = j.MoneyworksJobSheetId,
+                    Description = j.Description,
+                    JobDesignTime = j.JobDesignTime,
+                    JobPrewireTime = j.JobPrewireTime,
+                    JobFitoffTime = j.JobFitoffTime,
+                    JobProgrammingTime = j.JobProgrammingTime,
+                    JobProjectManagementTime = j.JobProjectManagementTime
+                }).First();
+            }
+
+            using (var crm = CrmHelper.GetContext())
+            {
+                var site = crm.New_SiteDetailSet.Where(s => s.New_SiteDetailId == job.SiteId).FirstOrDefault();
+                if (site != null && site.New_SiteInfoId != null)
+                {
+                    job.AccountId = site.New_SiteInfoId.Id;
+                    job.AccountName = site.New_SiteInfoId.Name;
+                    job.SiteName = Site.GetName(site.New_SiteInfoId.Name, site.New_siteaddress1, site.New_siteaddress2);
+                }
+            }
+
+            return job;
         }
 
         public static IdNamePair<int> GetJobBrand(int jobId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.Jobs.Where(j => j.Id == jobId).Select(j => new IdNamePair<int>() { Id = j.Brand.Id, Name = j.Brand.Name }).First();
+            }
         }
 
         public static LabourInfo GetLabourInfo(int jobId)
@@ -46,7 +83,10 @@ namespace Telrevel.Logic
 
         public static Guid MsCrmSiteId(int jobId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.Jobs.Where(j => j.Id == jobId).Select(j => j.MsCrmSiteId).First();
+            }
         }
     }
 
@@ -122,9 +162,12 @@ namespace Telrevel.Logic
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// The site's label: the account's name and the site's address, leaving out the parts that are empty.
+        /// </summary>
         public static string GetName(string accountName, string address1, string address2)
         {
-            throw new NotImplementedException();
+            return string.Join(", ", new[] { accountName, address1, address2 }.Where(p => !string.IsNullOrWhiteSpace(p)));
         }
     }
 

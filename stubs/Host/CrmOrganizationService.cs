@@ -5,7 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using Newtonsoft.Json;
@@ -185,9 +187,18 @@ namespace Stubs
             }
         }
 
+        /// <summary>
+        /// A copy of the record, as the early-bound type of the caller's proxy types assembly where one
+        /// has its logical name, as the SDK's own deserialisation gives.
+        /// </summary>
         private static Entity Copy(Entity record, ColumnSet columnSet)
         {
-            var copy = new Entity(record.LogicalName, record.Id);
+            var proxyType = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a.IsDefined(typeof(ProxyTypesAssemblyAttribute), false))
+                .SelectMany(a => a.GetTypes())
+                .FirstOrDefault(t => t.GetCustomAttribute<EntityLogicalNameAttribute>()?.LogicalName == record.LogicalName);
+            var copy = proxyType == null ? new Entity(record.LogicalName) : (Entity)Activator.CreateInstance(proxyType);
+            copy.Id = record.Id;
             foreach (var attribute in record.Attributes)
             {
                 if (columnSet == null || columnSet.AllColumns || columnSet.Columns.Contains(attribute.Key) || attribute.Key == record.LogicalName + "id")
