@@ -10,7 +10,7 @@ namespace Telrevel.Data.Crm.Entities
     /// <summary>
     /// The CRM organisation, queried with LINQ over early-bound entities.
     /// </summary>
-    public class CrmServiceContext : OrganizationServiceContext
+    public partial class CrmServiceContext : OrganizationServiceContext
     {
         public CrmServiceContext(IOrganizationService service) : base(service)
         {
@@ -19,6 +19,95 @@ namespace Telrevel.Data.Crm.Entities
         public IQueryable<New_SiteDetail> New_SiteDetailSet
         {
             get { return CreateQuery<New_SiteDetail>(); }
+        }
+
+        public IQueryable<Account> AccountSet
+        {
+            get { return CreateQuery<Account>(); }
+        }
+
+        public IQueryable<Contact> ContactSet
+        {
+            get { return CreateQuery<Contact>(); }
+        }
+    }
+
+    [EntityLogicalName("account")]
+    public class Account : Entity
+    {
+        public Account() : base("account")
+        {
+        }
+
+        [AttributeLogicalName("accountid")]
+        public Guid? AccountId
+        {
+            get { return GetAttributeValue<Guid?>("accountid"); }
+            set { SetAttributeValue("accountid", value); base.Id = value ?? Guid.Empty; }
+        }
+
+        [AttributeLogicalName("accountid")]
+        public override Guid Id
+        {
+            get { return base.Id; }
+            set { AccountId = value; }
+        }
+
+        [AttributeLogicalName("name")]
+        public string Name
+        {
+            get { return GetAttributeValue<string>("name"); }
+            set { SetAttributeValue("name", value); }
+        }
+
+        [AttributeLogicalName("primarycontactid")]
+        public EntityReference PrimaryContactId
+        {
+            get { return GetAttributeValue<EntityReference>("primarycontactid"); }
+            set { SetAttributeValue("primarycontactid", value); }
+        }
+    }
+
+    [EntityLogicalName("contact")]
+    public class Contact : Entity
+    {
+        public Contact() : base("contact")
+        {
+        }
+
+        [AttributeLogicalName("contactid")]
+        public Guid? ContactId
+        {
+            get { return GetAttributeValue<Guid?>("contactid"); }
+            set { SetAttributeValue("contactid", value); base.Id = value ?? Guid.Empty; }
+        }
+
+        [AttributeLogicalName("contactid")]
+        public override Guid Id
+        {
+            get { return base.Id; }
+            set { ContactId = value; }
+        }
+
+        [AttributeLogicalName("fullname")]
+        public string FullName
+        {
+            get { return GetAttributeValue<string>("fullname"); }
+            set { SetAttributeValue("fullname", value); }
+        }
+
+        [AttributeLogicalName("telephone1")]
+        public string Telephone1
+        {
+            get { return GetAttributeValue<string>("telephone1"); }
+            set { SetAttributeValue("telephone1", value); }
+        }
+
+        [AttributeLogicalName("emailaddress1")]
+        public string EMailAddress1
+        {
+            get { return GetAttributeValue<string>("emailaddress1"); }
+            set { SetAttributeValue("emailaddress1", value); }
         }
     }
 
