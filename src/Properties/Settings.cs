@@ -3,24 +3,26 @@ using System.Configuration;
 namespace Telrevel.AndroidService.Properties
 {
     /// <summary>
-    /// The service's settings, read from the applicationSettings section of web.config.
+    /// The service's settings, read from the applicationSettings section of web.config; false where absent.
     /// </summary>
-    public sealed class Settings : ApplicationSettingsBase
+    public sealed class Settings
     {
-        public static Settings Default { get; } = (Settings)Synchronized(new Settings());
+        public static Settings Default { get; } = new Settings();
 
-        [ApplicationScopedSetting]
-        [DefaultSettingValue("False")]
         public bool DebugMode
         {
-            get { return (bool)this["DebugMode"]; }
+            get { return Get("DebugMode"); }
         }
 
-        [ApplicationScopedSetting]
-        [DefaultSettingValue("False")]
         public bool DisableTokenCycling
         {
-            get { return (bool)this["DisableTokenCycling"]; }
+            get { return Get("DisableTokenCycling"); }
+        }
+
+        private static bool Get(string name)
+        {
+            var section = ConfigurationManager.GetSection("applicationSettings/Telrevel.AndroidService.Properties.Settings") as ClientSettingsSection;
+            return bool.TryParse(section?.Settings.Get(name)?.Value.ValueXml.InnerText, out var value) && value;
         }
     }
 }
