@@ -69,22 +69,25 @@ namespace Telrevel.AndroidService
             reply.Properties.Add(HttpResponseMessageProperty.Name, response);
             return reply;
         }
+    }
 
-        private class RawBodyWriter : BodyWriter
+    /// <summary>
+    /// Writes a raw body as WCF carries one: a Binary element holding base64.
+    /// </summary>
+    public class RawBodyWriter : BodyWriter
+    {
+        private readonly byte[] body;
+
+        public RawBodyWriter(byte[] body) : base(true)
         {
-            private readonly byte[] body;
+            this.body = body;
+        }
 
-            public RawBodyWriter(byte[] body) : base(true)
-            {
-                this.body = body;
-            }
-
-            protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
-            {
-                writer.WriteStartElement("Binary");
-                writer.WriteBase64(body, 0, body.Length);
-                writer.WriteEndElement();
-            }
+        protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
+        {
+            writer.WriteStartElement("Binary");
+            writer.WriteBase64(body, 0, body.Length);
+            writer.WriteEndElement();
         }
     }
 }

@@ -20,7 +20,6 @@ namespace Tests
     {
         public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "telrevel-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string baseUrl;
-        private readonly AppDomain site;
 
         public ServiceFixture()
         {
@@ -29,7 +28,7 @@ namespace Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            site = Stubs.Program.Start(port, DataDirectory);
+            Stubs.Program.Start(port, DataDirectory);
             baseUrl = "http://127.0.0.1:" + port + "/Android.svc/";
         }
 
@@ -94,9 +93,11 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Leaves the host running until the test run ends: Mono crashes when a domain that served HTTP is unloaded.
+        /// </summary>
         public void Dispose()
         {
-            AppDomain.Unload(site);
             Directory.Delete(DataDirectory, true);
         }
     }

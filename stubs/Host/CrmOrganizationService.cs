@@ -20,92 +20,46 @@ namespace Stubs
         private static readonly object Sync = new object();
 
         /// <summary>
-        /// The store: crm.json, a list of records, each {"LogicalName", "Id", "Attributes": {name: value}}. A
-        /// value is a string, number, boolean or date, a Guid as a string, {"LogicalName", "Id", "Name"}
-        /// for a reference, or {"Value"} for an option set value.
+        /// crm.json: a list of records, each {"LogicalName", "Id", "Attributes": {name: value}}. A value is a
+        /// string, number, boolean or date, a Guid as a string, {"LogicalName", "Id", "Name"} for a
+        /// reference, or {"Value"} for an option set value.
         /// </summary>
-        public static string StorePath
+        private static string StorePath
         {
             get { return Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory") ?? ".", "crm.json"); }
         }
 
         public Guid Create(Entity entity)
         {
-            lock (Sync)
-            {
-                var records = Load();
-                var id = entity.Id != Guid.Empty ? entity.Id : Guid.NewGuid();
-                var record = new Entity(entity.LogicalName, id);
-                foreach (var attribute in entity.Attributes)
-                    record[attribute.Key] = attribute.Value;
-                record[entity.LogicalName + "id"] = id;
-                records.Add(record);
-                Save(records);
-                return id;
-            }
+            var id = entity.Id != Guid.Empty ? entity.Id : Guid.NewGuid();
+            Change(records => records.Add(new Entity(entity.LogicalName, id)), new Entity(entity.LogicalName, id) { Attributes = entity.Attributes });
+            return id;
+        }
+
+        public void Update(Entity entity)
+        {
+            Change(records => { }, entity);
         }
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
             lock (Sync)
-            {
-                var record = Load().FirstOrDefault(e => e.LogicalName == entityName && e.Id == id);
-                if (record == null)
-                    throw new InvalidOperationException(entityName + " With Id = " + id + " Does Not Exist");
-                return Copy(record, columnSet);
-            }
-        }
-
-        public void Update(Entity entity)
-        {
-            lock (Sync)
-            {
-                var records = Load();
-                var record = records.FirstOrDefault(e => e.LogicalName == entity.LogicalName && e.Id == entity.Id);
-                if (record == null)
-                    throw new InvalidOperationException(entity.LogicalName + " With Id = " + entity.Id + " Does Not Exist");
-                foreach (var attribute in entity.Attributes)
-                    record[attribute.Key] = attribute.Value;
-                Save(records);
-            }
-        }
-
-        public void Delete(string entityName, Guid id)
-        {
-            lock (Sync)
-            {
-                var records = Load();
-                records.RemoveAll(e => e.LogicalName == entityName && e.Id == id);
-                Save(records);
-            }
+                return Copy(Load().First(e => e.LogicalName == entityName && e.Id == id), columnSet);
         }
 
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
-            var expression = query as QueryExpression;
-            if (expression == null)
-                throw new NotSupportedException("Only QueryExpression is answered here.");
-
+            var expression = (QueryExpression)query;
             lock (Sync)
             {
-                IEnumerable<Entity> found = Load().Where(e => e.LogicalName == expression.EntityName && Matches(e, expression.Criteria));
-                IOrderedEnumerable<Entity> ordered = null;
-                foreach (var order in expression.Orders)
+                var found = Load().Where(e => e.LogicalName == expression.EntityName && Matches(e, expression.Criteria));
+                foreach (var order in expression.Orders.Reverse())
                 {
                     Func<Entity, object> key = e => Comparable(e.Contains(order.AttributeName) ? e[order.AttributeName] : null);
-                    ordered = order.OrderType == OrderType.Ascending
-                        ? (ordered == null ? found.OrderBy(key) : ordered.ThenBy(key))
-                        : (ordered == null ? found.OrderByDescending(key) : ordered.ThenByDescending(key));
+                    found = order.OrderType == OrderType.Ascending ? found.OrderBy(key) : found.OrderByDescending(key);
                 }
-                found = ordered ?? found;
-
-                var count = expression.TopCount ?? (expression.PageInfo != null && expression.PageInfo.Count > 0 ? expression.PageInfo.Count : (int?)null);
-                if (expression.PageInfo != null && expression.PageInfo.PageNumber > 1 && count != null)
-                    found = found.Skip((expression.PageInfo.PageNumber - 1) * count.Value);
-                if (count != null)
-                    found = found.Take(count.Value);
-
-                return new EntityCollection(found.Select(e => Copy(e, expression.ColumnSet)).ToList()) { EntityName = expression.EntityName };
+                var count = expression.TopCount ?? (expression.PageInfo?.Count > 0 ? expression.PageInfo.Count : int.MaxValue);
+                return new EntityCollection(found.Take(count).Select(e => Copy(e, expression.ColumnSet)).ToList()) { EntityName = expression.EntityName };
             }
         }
 
@@ -122,12 +76,14 @@ namespace Stubs
                 case UpdateRequest update:
                     Update(update.Target);
                     return new UpdateResponse();
-                case DeleteRequest delete:
-                    Delete(delete.Target.LogicalName, delete.Target.Id);
-                    return new DeleteResponse();
                 default:
                     throw new NotSupportedException(request.RequestName + " is not answered here.");
             }
+        }
+
+        public void Delete(string entityName, Guid id)
+        {
+            throw new NotSupportedException("Delete is not answered here.");
         }
 
         public void Associate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
@@ -140,6 +96,25 @@ namespace Stubs
             throw new NotSupportedException("Disassociate is not answered here.");
         }
 
+        /// <summary>
+        /// Runs the change on the stored records, sets the entity's attributes on its record and saves.
+        /// </summary>
+        private static void Change(Action<List<Entity>> change, Entity entity)
+        {
+            lock (Sync)
+            {
+                var records = Load();
+                change(records);
+                var record = records.First(e => e.LogicalName == entity.LogicalName && e.Id == entity.Id);
+                foreach (var attribute in entity.Attributes)
+                    record[attribute.Key] = attribute.Value;
+                File.WriteAllText(StorePath, new JArray(records.Select(e => new JObject(
+                    new JProperty("LogicalName", e.LogicalName),
+                    new JProperty("Id", e.Id),
+                    new JProperty("Attributes", new JObject(e.Attributes.Where(a => a.Value != null).Select(a => new JProperty(a.Key, ToJson(a.Value)))))))).ToString(Formatting.Indented));
+            }
+        }
+
         private static bool Matches(Entity entity, FilterExpression filter)
         {
             var results = filter.Conditions.Select(c => Matches(entity, c)).Concat(filter.Filters.Select(f => Matches(entity, f)));
@@ -149,15 +124,12 @@ namespace Stubs
         private static bool Matches(Entity entity, ConditionExpression condition)
         {
             var value = Comparable(entity.Contains(condition.AttributeName) ? entity[condition.AttributeName] : null);
-            var values = condition.Values.Select(Comparable).ToList();
             switch (condition.Operator)
             {
                 case ConditionOperator.Equal:
-                    return value != null && Equals(value, values[0]);
+                    return value != null && Equals(value, Comparable(condition.Values[0]));
                 case ConditionOperator.NotEqual:
-                    return value == null || !Equals(value, values[0]);
-                case ConditionOperator.In:
-                    return value != null && values.Contains(value);
+                    return !Equals(value, Comparable(condition.Values[0]));
                 case ConditionOperator.Null:
                     return value == null;
                 case ConditionOperator.NotNull:
@@ -168,23 +140,11 @@ namespace Stubs
         }
 
         /// <summary>
-        /// A value as compared and ordered: a reference by its Id, an option set or money by its number.
+        /// A value as compared and ordered: a reference by its Id, an option set by its number.
         /// </summary>
         private static object Comparable(object value)
         {
-            switch (value)
-            {
-                case EntityReference reference:
-                    return reference.Id;
-                case OptionSetValue option:
-                    return option.Value;
-                case Money money:
-                    return money.Value;
-                case string text when Guid.TryParse(text, out var id):
-                    return id;
-                default:
-                    return value;
-            }
+            return value is EntityReference reference ? reference.Id : value is OptionSetValue option ? option.Value : value;
         }
 
         /// <summary>
@@ -199,11 +159,8 @@ namespace Stubs
                 .FirstOrDefault(t => t.GetCustomAttribute<EntityLogicalNameAttribute>()?.LogicalName == record.LogicalName);
             var copy = proxyType == null ? new Entity(record.LogicalName) : (Entity)Activator.CreateInstance(proxyType);
             copy.Id = record.Id;
-            foreach (var attribute in record.Attributes)
-            {
-                if (columnSet == null || columnSet.AllColumns || columnSet.Columns.Contains(attribute.Key) || attribute.Key == record.LogicalName + "id")
-                    copy[attribute.Key] = attribute.Value is EntityReference reference ? new EntityReference(reference.LogicalName, reference.Id) { Name = reference.Name } : attribute.Value;
-            }
+            foreach (var attribute in record.Attributes.Where(a => columnSet == null || columnSet.AllColumns || columnSet.Columns.Contains(a.Key) || a.Key == record.LogicalName + "id"))
+                copy[attribute.Key] = attribute.Value;
             return copy;
         }
 
@@ -222,15 +179,6 @@ namespace Stubs
             }).ToList();
         }
 
-        private static void Save(List<Entity> records)
-        {
-            var json = new JArray(records.Select(e => new JObject(
-                new JProperty("LogicalName", e.LogicalName),
-                new JProperty("Id", e.Id),
-                new JProperty("Attributes", new JObject(e.Attributes.Where(a => a.Value != null).Select(a => new JProperty(a.Key, ToJson(a.Value))))))));
-            File.WriteAllText(StorePath, json.ToString(Formatting.Indented));
-        }
-
         private static JToken ToJson(object value)
         {
             switch (value)
@@ -239,8 +187,6 @@ namespace Stubs
                     return new JObject(new JProperty("LogicalName", reference.LogicalName), new JProperty("Id", reference.Id), new JProperty("Name", reference.Name));
                 case OptionSetValue option:
                     return new JObject(new JProperty("Value", option.Value));
-                case Money money:
-                    return new JObject(new JProperty("Money", money.Value));
                 default:
                     return JToken.FromObject(value);
             }
@@ -252,22 +198,12 @@ namespace Stubs
             {
                 case JTokenType.Object when token["LogicalName"] != null:
                     return new EntityReference((string)token["LogicalName"], (Guid)token["Id"]) { Name = (string)token["Name"] };
-                case JTokenType.Object when token["Money"] != null:
-                    return new Money((decimal)token["Money"]);
                 case JTokenType.Object:
                     return new OptionSetValue((int)token["Value"]);
                 case JTokenType.String:
                     return Guid.TryParse((string)token, out var id) ? (object)id : (string)token;
-                case JTokenType.Integer:
-                    return (int)token;
-                case JTokenType.Float:
-                    return (decimal)token;
-                case JTokenType.Date:
-                    return (DateTime)token;
-                case JTokenType.Boolean:
-                    return (bool)token;
                 default:
-                    return null;
+                    return ((JValue)token).Value is long number ? (int)number : ((JValue)token).Value is double fraction ? (decimal)fraction : ((JValue)token).Value;
             }
         }
     }

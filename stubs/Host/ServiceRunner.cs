@@ -66,7 +66,7 @@ namespace Stubs
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
             Console.Error.WriteLine(error);
-            fault = Message.CreateMessage(version, null, new MonoRawBodyBridge.BinaryBodyWriter(System.Text.Encoding.UTF8.GetBytes(error.Message)));
+            fault = Message.CreateMessage(version, null, new Telrevel.AndroidService.RawBodyWriter(System.Text.Encoding.UTF8.GetBytes(error.Message)));
             fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Raw));
             var response = new HttpResponseMessageProperty() { StatusCode = System.Net.HttpStatusCode.InternalServerError };
             response.Headers[System.Net.HttpResponseHeader.ContentType] = "text/plain";
@@ -157,7 +157,7 @@ namespace Stubs
                 var stream = (Stream)RawMessageType.GetProperty("Stream", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(request);
                 var body = new MemoryStream();
                 stream.CopyTo(body);
-                request = Copy(request, Message.CreateMessage(request.Version, null, new BinaryBodyWriter(body.ToArray())));
+                request = Copy(request, Message.CreateMessage(request.Version, null, new Telrevel.AndroidService.RawBodyWriter(body.ToArray())));
             }
             return null;
         }
@@ -193,22 +193,5 @@ namespace Stubs
         public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
         public void Validate(ServiceEndpoint endpoint) { }
-
-        internal class BinaryBodyWriter : BodyWriter
-        {
-            private readonly byte[] body;
-
-            public BinaryBodyWriter(byte[] body) : base(true)
-            {
-                this.body = body;
-            }
-
-            protected override void OnWriteBodyContents(XmlDictionaryWriter writer)
-            {
-                writer.WriteStartElement("Binary");
-                writer.WriteBase64(body, 0, body.Length);
-                writer.WriteEndElement();
-            }
-        }
     }
 }
