@@ -912,14 +912,14 @@ namespace Telrevel.AndroidService
                 if (timeId != null && timeId != 0)
                 {
                     // Update the time travel.
-                    database.UpdateTimeTravel(timeId, userId, start, finish, breaks, paidBreaks,
+                    database.UpdateTimeTravel(timeId, techId, start, finish, breaks, paidBreaks,
                          hours, travelTime, pdms, parkingExpenses, consumedJobPhaseId, Logic.User.GetCurrentUserId());
                     return APIResult<dynamic>.Success("Success");
                 }
                 else
                 {
                     // Save the time travel
-                    timeId = database.AddTimeTravelToJob(jobId, userId, start, finish, breaks, paidBreaks,
+                    timeId = database.AddTimeTravelToJob(jobId, techId, start, finish, breaks, paidBreaks,
                          hours, travelTime, pdms, parkingExpenses, consumedJobPhaseId, Logic.User.GetCurrentUserId());
                     return APIResult<dynamic>.Success("Success");
                 }
@@ -1302,6 +1302,7 @@ namespace Telrevel.AndroidService
                                 break;
                         }
 
+                        crm.UpdateObject(site);
                         crm.SaveChanges();
                     }
 

@@ -21,6 +21,11 @@ namespace Telrevel.Data
         public decimal JobFitoffTime { get; set; }
         public decimal JobProgrammingTime { get; set; }
         public decimal JobProjectManagementTime { get; set; }
+        public int DesignAllocationPercent { get; set; }
+        public int PrewireAllocationPercent { get; set; }
+        public int FitoffAllocationPercent { get; set; }
+        public int ProgrammingAllocationPercent { get; set; }
+        public int ProjectManagementAllocationPercent { get; set; }
 
         [ForeignKey("StatusId")]
         public virtual JobStatus JobStatus { get; set; }
@@ -67,6 +72,24 @@ namespace Telrevel.Data
         public int JobId { get; set; }
         public int UserId { get; set; }
         public DateTime WhenViewed { get; set; }
+
+        public virtual Job Job { get; set; }
+    }
+
+    public class JobGrossProfit
+    {
+        public int Id { get; set; }
+        public int BrandId { get; set; }
+        public string MoneyworksJobSheetId { get; set; }
+        public DateTime RecordedDate { get; set; }
+        public decimal GrossProfit { get; set; }
+    }
+
+    public class QueuedEmail
+    {
+        public int Id { get; set; }
+        public int TemplateId { get; set; }
+        public string Parameters { get; set; }
     }
 
     public class GetJobsResult
@@ -84,15 +107,27 @@ namespace Telrevel.Data
         public virtual DbSet<JobStatus> JobStatus { get; set; }
         public virtual DbSet<CalendarAppointmentO365> CalendarAppointmentO365 { get; set; }
         public virtual DbSet<UserJobView> UserJobViews { get; set; }
+        public virtual DbSet<JobGrossProfit> JobGrossProfits { get; set; }
+        public virtual DbSet<QueuedEmail> QueuedEmails { get; set; }
 
+        /// <summary>
+        /// All jobs with their brand's name.
+        /// </summary>
         public IEnumerable<GetJobsResult> GetJobs(int? userId, bool excludeDeleted)
         {
-            throw new NotImplementedException();
+            return Jobs.Where(j => !excludeDeleted || !j.Deleted).OrderBy(j => j.Id)
+                .Select(j => new GetJobsResult() { Id = j.Id, MoneyworksJobSheetId = j.MoneyworksJobSheetId, MsCrmSiteId = j.MsCrmSiteId, Description = j.Description, BrandName = j.Brand.Name })
+                .ToList();
         }
 
+        /// <summary>
+        /// The job's gross profit figures, oldest first, comma-separated; null when none.
+        /// </summary>
         public string GetGrossProfitHistory(int brandId, string moneyworksJobSheetId, DateTime? asAt)
         {
-            throw new NotImplementedException();
+            var figures = JobGrossProfits.Where(g => g.BrandId == brandId && g.MoneyworksJobSheetId == moneyworksJobSheetId)
+                .OrderBy(g => g.RecordedDate).Select(g => g.GrossProfit).ToList();
+            return figures.Any() ? string.Join(",", figures) : null;
         }
     }
 }

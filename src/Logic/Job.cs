@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AA.Common.Helpers;
+using Microsoft.Xrm.Sdk;
+using Newtonsoft.Json;
 using Telrevel.Data;
 using Telrevel.Logic.Enums;
 
@@ -76,9 +78,43 @@ namespace Telrevel.Logic
             }
         }
 
+        /// <summary>
+        /// Hours per labour type: approved in variations, available at the job's allocation, used.
+        /// </summary>
         public static LabourInfo GetLabourInfo(int jobId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                var j = database.Jobs.First(x => x.Id == jobId);
+                var v = database.Variations.Where(x => x.JobId == jobId && x.Approved).ToList();
+                var times = database.TimeTravels.Where(t => t.JobId == jobId).Select(t => new { t.DtoolsPhase.Name, t.Hours }).ToList();
+                Func<string, decimal> used = phase => times.Where(t => t.Name == phase).Sum(t => t.Hours);
+                decimal design = v.Sum(x => x.DesignHours), prewire = v.Sum(x => x.PrewireHours), fitoff = v.Sum(x => x.FitoffHours), programming = v.Sum(x => x.ProgrammingHours), management = v.Sum(x => x.ProjectManagementHours);
+
+                return new LabourInfo()
+                {
+                    DesignVariationApproved = design,
+                    PrewireVariationApproved = prewire,
+                    FitoffVariationApproved = fitoff,
+                    ProgrammingVariationApproved = programming,
+                    ProjectManagementVariationApproved = management,
+                    DesignAvailable = (j.JobDesignTime + design) * j.DesignAllocationPercent / 100,
+                    PrewireAvailable = (j.JobPrewireTime + prewire) * j.PrewireAllocationPercent / 100,
+                    FitoffAvailable = (j.JobFitoffTime + fitoff) * j.FitoffAllocationPercent / 100,
+                    ProgrammingAvailable = (j.JobProgrammingTime + programming) * j.ProgrammingAllocationPercent / 100,
+                    ProjectManagementAvailable = (j.JobProjectManagementTime + management) * j.ProjectManagementAllocationPercent / 100,
+                    DesignUsedFreeTravelZoneAware = used("Design"),
+                    PrewireUsedFreeTravelZoneAware = used("Prewire"),
+                    FitoffUsedFreeTravelZoneAware = used("Fitoff"),
+                    ProgrammingUsedFreeTravelZoneAware = used("Programming"),
+                    ProjectManagementUsedFreeTravelZoneAware = used("Project Management"),
+                    DesignAllocationPercent = j.DesignAllocationPercent,
+                    PrewireAllocationPercent = j.PrewireAllocationPercent,
+                    FitoffAllocationPercent = j.FitoffAllocationPercent,
+                    ProgrammingAllocationPercent = j.ProgrammingAllocationPercent,
+                    ProjectManagementAllocationPercent = j.ProjectManagementAllocationPercent
+                };
+            }
         }
 
         public static Guid MsCrmSiteId(int jobId)
@@ -130,9 +166,21 @@ namespace Telrevel.Logic
 
     public static class Jobs
     {
+        /// <summary>
+        /// The ten jobs the user viewed last, most recent first.
+        /// </summary>
         public static IEnumerable<UserInvolvedJob> GetRecentUserInvolvedJobs(int userId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                var jobs = database.UserJobViews.Where(v => v.UserId == userId && !v.Job.Deleted)
+                    .GroupBy(v => v.Job).OrderByDescending(g => g.Max(v => v.WhenViewed)).Take(10).Select(g => g.Key).ToList();
+
+                return jobs.Select(j => new UserInvolvedJob()
+                {
+                    Job = new JobSummary() { JobId = j.Id, MoneyworksJobSheetId = j.MoneyworksJobSheetId, SiteDescriptor = Site.FromCrm(j.MsCrmSiteId, true).SiteName, Description = j.Description, BrandName = j.Brand.Name }
+                }).ToList();
+            }
         }
     }
 
@@ -142,9 +190,16 @@ namespace Telrevel.Logic
         public string Name { get; set; }
         public JobStatus NextStatus { get; set; }
 
+        /// <summary>
+        /// The status and the Id of the one after it (0 when there is none).
+        /// </summary>
         public static JobStatus Get(int id)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                var status = database.JobStatus.First(s => s.Id == id);
+                return new JobStatus() { Id = status.Id, Name = status.Name, NextStatus = new JobStatus() { Id = status.NextStatusId ?? 0 } };
+            }
         }
     }
 
@@ -157,9 +212,29 @@ namespace Telrevel.Logic
         public decimal? Longitude { get; set; }
         public decimal? Latitude { get; set; }
 
+        /// <summary>
+        /// The site's name and address from CRM; empty when CRM has no such (active) site.
+        /// </summary>
         public static Site FromCrm(Guid siteId, bool activeOnly)
         {
-            throw new NotImplementedException();
+            using (var crm = CrmHelper.GetContext())
+            {
+                var site = crm.New_SiteDetailSet.Where(s => s.New_SiteDetailId == siteId).FirstOrDefault();
+                if (site == null || activeOnly && site.GetAttributeValue<OptionSetValue>("statecode")?.Value == 1)
+                {
+                    return new Site();
+                }
+
+                return new Site()
+                {
+                    SiteName = GetName(site.New_SiteInfoId?.Name, site.New_siteaddress1, site.New_siteaddress2),
+                    SiteAddress1 = site.New_siteaddress1,
+                    SiteAddress2 = site.New_siteaddress2,
+                    SiteAddress3 = site.GetAttributeValue<string>("new_siteaddress3"),
+                    Longitude = site.GetAttributeValue<decimal?>("new_longitude"),
+                    Latitude = site.GetAttributeValue<decimal?>("new_latitude")
+                };
+            }
         }
 
         /// <summary>
@@ -192,17 +267,50 @@ namespace Telrevel.Logic
 
     public static class Sites
     {
+        /// <summary>
+        /// The site's people and its account's primary contact from CRM.
+        /// </summary>
         public static SiteContactDetails GetSiteContactDetails(Guid siteId)
         {
-            throw new NotImplementedException();
+            using (var crm = CrmHelper.GetContext())
+            {
+                var site = crm.New_SiteDetailSet.Where(s => s.New_SiteDetailId == siteId).FirstOrDefault();
+                var accountId = site?.New_SiteInfoId?.Id ?? Guid.Empty;
+                var account = crm.AccountSet.Where(a => a.AccountId == accountId).FirstOrDefault();
+                Func<EntityReference, ContactDetails> contact = reference =>
+                {
+                    var id = reference?.Id ?? Guid.Empty;
+                    var found = crm.ContactSet.Where(c => c.ContactId == id).FirstOrDefault();
+                    return new ContactDetails() { Name = found?.FullName ?? reference?.Name, Phone = found?.Telephone1, Email = found?.EMailAddress1 };
+                };
+                Func<string, ContactDetails> lookup = name => contact(site?.GetAttributeValue<EntityReference>(name));
+
+                return new SiteContactDetails()
+                {
+                    AccountManager = lookup("new_accountmanagerid"),
+                    AAProjectManager = lookup("new_aaprojectmanagerid"),
+                    HeadTechnician = lookup("new_headtechnicianid"),
+                    PrimaryContact = contact(account?.PrimaryContactId),
+                    Architect = lookup("new_architectid"),
+                    Builder = lookup("new_builderid"),
+                    Sparky = lookup("new_sparkyid"),
+                    SiteSystemAnniversaryDate = site?.GetAttributeValue<DateTime?>("new_systemanniversarydate")
+                };
+            }
         }
     }
 
     public partial class User
     {
+        /// <summary>
+        /// The user with that full name; null when there is none.
+        /// </summary>
         public static User FromFullName(string fullName, bool includeDeleted)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return FromData(database.Users.FirstOrDefault(u => fullName != null && u.Fullname == fullName && (includeDeleted || !u.Deleted)));
+            }
         }
     }
 
@@ -215,9 +323,16 @@ namespace Telrevel.Logic
             public DateTime DateValue { get; set; }
         }
 
+        /// <summary>
+        /// Queues an email of the template with its parameters.
+        /// </summary>
         public static void QueueEmail(EmailQueueTemplate template, EmailParameters parameters)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                database.QueuedEmails.Add(new QueuedEmail() { TemplateId = (int)template, Parameters = JsonConvert.SerializeObject(parameters) });
+                database.SaveChanges();
+            }
         }
     }
 }

@@ -27,9 +27,33 @@ namespace Telrevel.Logic
 
     public partial class Job
     {
+        /// <summary>
+        /// The job's time entries; only the user's when userId is given.
+        /// </summary>
         public static IEnumerable<TimeTravel> GetTimeTravelForJob(int jobId, int? userId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.TimeTravels.Where(t => t.JobId == jobId && (userId == null || t.UserId == userId)).OrderBy(t => t.Start).Select(t => new TimeTravel()
+                {
+                    Id = t.Id,
+                    Start = t.Start,
+                    Finish = t.Finish,
+                    Breaks = t.Breaks,
+                    PaidBreaks = t.PaidBreaks,
+                    TravelTime = t.TravelTime,
+                    Hours = t.Hours,
+                    TimeJobStatus = t.JobStatus.Name,
+                    JobStatus = t.Job.JobStatus.Name,
+                    JobPhase = t.DtoolsPhase.Name,
+                    Pdms = t.Pdms,
+                    ParkingExpenses = t.ParkingExpenses,
+                    Person = t.User.Fullname,
+                    SynchronisationStatus = t.SynchronisationStatus,
+                    MoneyworksJobSheetId = t.Job.MoneyworksJobSheetId,
+                    JobId = t.JobId
+                }).ToList();
+            }
         }
     }
 
@@ -37,15 +61,24 @@ namespace Telrevel.Logic
     {
         public static IEnumerable<User> GetListForAddTime(int brandId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.UserBrands.Where(b => b.BrandId == brandId && !b.User.Deleted).Select(b => new User() { Id = b.UserId, FullName = b.User.Fullname }).ToList();
+            }
         }
     }
 
     public partial class JobStatus
     {
+        /// <summary>
+        /// The phase a new time entry starts on for the role at the job's status.
+        /// </summary>
         public static object GetDtoolsJobPhaseAsDefault(int jobId, int roleId, int statusId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.JobStatusDtoolsPhases.Where(p => p.JobStatusId == statusId && p.RoleId == roleId).Select(p => new { PhaseId = p.DtoolsPhaseId, Name = p.DtoolsPhase.Name }).FirstOrDefault();
+            }
         }
     }
 
@@ -53,7 +86,10 @@ namespace Telrevel.Logic
     {
         public static IEnumerable<IdNamePair<int>> GetDtoolsPhases()
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.DtoolsPhases.Select(p => new IdNamePair<int>() { Id = p.Id, Name = p.Name }).ToList();
+            }
         }
     }
 
@@ -81,40 +117,85 @@ namespace Telrevel.Logic
     {
         public static IEnumerable<IdNamePair<int>> GetCategoryList()
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.TaskCategories.Select(c => new IdNamePair<int>() { Id = c.Id, Name = c.Name }).ToList();
+            }
         }
 
         public static IEnumerable<IdNamePair<int>> GetGroupList()
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.TaskGroups.Select(g => new IdNamePair<int>() { Id = g.Id, Name = g.Name }).ToList();
+            }
         }
 
         public static IEnumerable<IdNamePair<int>> GetStatusList()
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.TaskStatuses.Select(s => new IdNamePair<int>() { Id = s.Id, Name = s.Name }).ToList();
+            }
         }
 
         public static void Create(TelrevelDataContext database, int jobId, string description, int statusId, int categoryId, int groupId, int userId)
         {
-            throw new NotImplementedException();
+            database.Tasks.Add(new Data.Task() { JobId = jobId, Description = description, StatusId = statusId, TaskCategoryId = categoryId, GroupId = groupId, CreatedByUserId = userId, CreatedTimestamp = DateTime.Now });
+            database.SaveChanges();
         }
 
         public static void UpdateTask(TelrevelDataContext database, int id, string description, int statusId, int categoryId, int groupId, int userId)
         {
-            throw new NotImplementedException();
+            var task = database.Tasks.Single(t => t.Id == id);
+            task.Description = description;
+            task.StatusId = statusId;
+            task.TaskCategoryId = categoryId;
+            task.GroupId = groupId;
+            task.UpdatedByUserId = userId;
+            task.UpdatedTimestamp = DateTime.Now;
+            database.SaveChanges();
         }
 
         public static void DeleteTask(int taskId)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                database.Tasks.Remove(database.Tasks.Single(t => t.Id == taskId));
+                database.SaveChanges();
+            }
         }
     }
 
     public static class Tasks
     {
+        /// <summary>
+        /// The job's tasks, of the status when given, with final ones if includeFinal.
+        /// </summary>
         public static IEnumerable<TaskRow> GetList(int jobId, int? statusId, bool includeFinal)
         {
-            throw new NotImplementedException();
+            using (var database = new TelrevelDataContext())
+            {
+                return database.Tasks.Where(t => t.JobId == jobId && (statusId == null || t.StatusId == statusId) && (includeFinal || (bool?)t.Status.Final != true)).Select(t => new TaskRow()
+                {
+                    Id = t.Id,
+                    MoneyworksJobSheetId = t.Job.MoneyworksJobSheetId,
+                    Description = t.Description,
+                    TaskCategoryId = t.TaskCategoryId,
+                    TaskCategoryName = t.TaskCategory.Name,
+                    GroupId = t.GroupId,
+                    GroupName = t.Group.Name,
+                    StatusId = t.StatusId,
+                    StatusName = t.Status.Name,
+                    CreatedByUserId = t.CreatedByUserId,
+                    CreatedByUserFullName = t.CreatedByUser.Fullname,
+                    CreatedTimestamp = t.CreatedTimestamp,
+                    UpdatedByUserId = t.UpdatedByUserId,
+                    UpdatedByUserFullName = t.UpdatedByUser.Fullname,
+                    UpdatedTimestamp = t.UpdatedTimestamp,
+                    StatusFinal = (bool?)t.Status.Final == true
+                }).ToList();
+            }
         }
     }
 }
