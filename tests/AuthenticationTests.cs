@@ -23,7 +23,7 @@ namespace Tests
             Assert.Equal("Invalid username or password", (string)service.Get("ValidateUser?username=gone", null)["ErrorMessage"]);
             var reply = service.Get("GetUserId", token);
             Assert.True((bool)reply["Succeeded"]);
-            Assert.Equal(service.Scalar("SELECT Id FROM User WHERE Username = 'ann'"), (long)reply["Data"]);
+            Assert.Equal(service.Sql("SELECT Id FROM User WHERE Username = 'ann'"), (long)reply["Data"]);
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace Tests
         public void RenewAuthenticationTokenMovesTheExpiryOn()
         {
             var token = service.SignIn("eve");
-            var userId = service.Scalar("SELECT Id FROM User WHERE Username = 'eve'");
+            var userId = service.Sql("SELECT Id FROM User WHERE Username = 'eve'");
             service.Sql("UPDATE MobileToken SET ExpiresTimestamp = @p0 WHERE Token = @p1", DateTime.Now.AddDays(1), token.ToString());
 
             var reply = service.Post("RenewAuthenticationToken", token, new { userId = userId.ToString() });

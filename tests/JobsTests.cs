@@ -28,7 +28,7 @@ namespace Tests
         public void GetJobsListsRecentAndAllJobs()
         {
             var token = service.SignIn("gus");
-            service.Sql("INSERT INTO UserJobView (JobId, UserId, WhenViewed) VALUES (4, @p0, '2026-01-01'), (2, @p0, '2026-02-01')", service.Scalar("SELECT MAX(Id) FROM User"));
+            service.Sql("INSERT INTO UserJobView (JobId, UserId, WhenViewed) VALUES (4, @p0, '2026-01-01'), (2, @p0, '2026-02-01')", service.Sql("SELECT MAX(Id) FROM User"));
 
             var data = service.Get("GetJobs", token)["Data"];
             Assert.Equal(new[] { 2, 4 }, data["userInvolvedJobData"].Select(j => (int)j["jobId"]));
@@ -46,14 +46,14 @@ namespace Tests
             Assert.Equal("04-05-2026", (string)job["prewireStart"]);
             Assert.Equal("32\n(80%)", (string)job["timeData"][3][2]);
             Assert.Equal(new[] { 35m, 31.25m }, job["grossProfitData"].Select(g => (decimal)g));
-            Assert.Equal(1L, service.Scalar("SELECT COUNT(*) FROM UserJobView WHERE JobId = 1"));
+            Assert.Equal(1L, service.Sql("SELECT COUNT(*) FROM UserJobView WHERE JobId = 1"));
         }
 
         [Fact]
         public void ChangeJobStatusSavesTheStatus()
         {
             var data = service.Post("ChangeJobStatus", service.SignIn("ida"), new { jobId = "4", statusId = "2" })["Data"];
-            Assert.Equal(2L, service.Scalar("SELECT StatusId FROM Job WHERE Id = 4"));
+            Assert.Equal(2L, service.Sql("SELECT StatusId FROM Job WHERE Id = 4"));
             Assert.Equal(new[] { "Prewire", "Design", "Fitoff" }, new[] { "PreviousStatus", "MovePhase", "Status" }.Select(k => (string)data[k]["Name"]));
         }
 
@@ -62,7 +62,7 @@ namespace Tests
         {
             service.Post("SaveJobKeyDate", service.SignIn("jon"), new { jobId = "1", dateName = "Prewire Start", dateValue = "2027-01-05" });
             Assert.Contains("\"new_prewirestartdate\": \"2027-01-05T00:00:00\"", File.ReadAllText(Path.Combine(service.DataDirectory, "crm.json")));
-            Assert.Contains("\"JobId\":1,", (string)service.Scalar("SELECT Parameters FROM QueuedEmail WHERE TemplateId = 1"));
+            Assert.Contains("\"JobId\":1,", (string)service.Sql("SELECT Parameters FROM QueuedEmail WHERE TemplateId = 1"));
         }
     }
 }

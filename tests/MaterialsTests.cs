@@ -43,7 +43,7 @@ namespace Tests
             var data = Call("GetMaterials?jobId=1");
             Assert.Equal("SPK Arrived True", Join(data, "allProducts[0].Code", "productStatuses[1].Name", "editable"));
             Assert.Equal("6 1 Arrived App mat Tester 1 False", Join(data["jobProducts"][0], "Quantity", "Used", "Status.Name", "Source", "UpdateUser", "StockTransferredToAA", "IsVariationProduct"));
-            Assert.Equal("1 1", service.Scalar("SELECT COUNT(*) || ' ' || (SELECT COUNT(*) FROM \"Order\") FROM Quote"));
+            Assert.Equal("1 1", service.Sql("SELECT COUNT(*) || ' ' || (SELECT COUNT(*) FROM \"Order\") FROM Quote"));
 
             Call("DeleteBom", "jobId=1&bomId=1");
             Assert.Equal(2, (int)Call("GetMaterials?jobId=1")["jobProducts"].Single()["Id"]);

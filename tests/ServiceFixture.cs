@@ -33,9 +33,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs SQL on the service's database, values as @p0, @p1...; returns the last inserted row id.
+        /// Runs SQL on the service's database, values as @p0, @p1...; returns the first value it selects, or
+        /// else the last inserted row id.
         /// </summary>
-        public long Sql(string sql, params object[] values)
+        public object Sql(string sql, params object[] values)
         {
             using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(DataDirectory, "telrevel.db") + ";BinaryGUID=False"))
             using (var command = new SQLiteCommand(sql, connection))
@@ -43,20 +44,7 @@ namespace Tests
                 connection.Open();
                 for (var i = 0; i < values.Length; i++)
                     command.Parameters.AddWithValue("@p" + i, values[i]);
-                command.ExecuteNonQuery();
-                return connection.LastInsertRowId;
-            }
-        }
-
-        public object Scalar(string sql, params object[] values)
-        {
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(DataDirectory, "telrevel.db") + ";BinaryGUID=False"))
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                connection.Open();
-                for (var i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                return command.ExecuteScalar();
+                return command.ExecuteScalar() ?? connection.LastInsertRowId;
             }
         }
 
@@ -65,7 +53,7 @@ namespace Tests
         /// </summary>
         public Guid SignIn(string username)
         {
-            if (Scalar("SELECT COUNT(*) FROM Role WHERE Id = 1").ToString() == "0")
+            if (Sql("SELECT COUNT(*) FROM Role WHERE Id = 1").ToString() == "0")
                 Sql("INSERT INTO Role (Id, Name) VALUES (1, 'Administrator')");
             Sql("INSERT INTO User (Username, Email, FirstName, LastName, Fullname, RoleId, Deleted) VALUES (@p0, @p0 || '@example.com', @p0, 'Tester', @p0 || ' Tester', 1, 0)", username);
             return (Guid)Get("ValidateUser?username=" + username + "&hashedPassword=x", null)["Token"];

@@ -35,7 +35,7 @@ namespace Tests
             service.Sql("INSERT INTO Stocktake (SiteId, CreateTimestamp) VALUES (1, @p0)", DateTime.Now);
 
             var reply = service.Post("AddStocktakeImportFile", token, body);
-            var files = service.Get("GetMyStocktakeImportFiles?userId=" + service.Scalar("SELECT Id FROM User WHERE Username = 'tom'"), (Guid)reply["Token"]);
+            var files = service.Get("GetMyStocktakeImportFiles?userId=" + service.Sql("SELECT Id FROM User WHERE Username = 'tom'"), (Guid)reply["Token"]);
             var file = files["Data"].Single();
             Assert.Equal(("scan1", 2), ((string)file["Filename"], (int)file["Count"]));
             var counts = service.Get("GetDetailOfStocktakeImportedFile?fileId=" + file["Id"], (Guid)files["Token"])["Data"];
@@ -48,10 +48,10 @@ namespace Tests
             var token = service.SignIn("una");
             service.Sql("INSERT INTO Stocktake (SiteId, CreateTimestamp) VALUES (1, @p0)", DateTime.Now);
             var reply = service.Post("AddStocktakeImportFile", token, new { Filename = "gone", scanData = new[] { new { ScanData = "ABC-1", Quantity = 1 } } });
-            var fileId = service.Scalar("SELECT Id FROM StocktakeImportFile WHERE Filename = 'gone'");
+            var fileId = service.Sql("SELECT Id FROM StocktakeImportFile WHERE Filename = 'gone'");
 
             Assert.Equal("Success", (string)service.Post("DeleteStocktakeImportFile", (Guid)reply["Token"], new { fileId = fileId.ToString() })["Data"]);
-            Assert.Equal(0L, service.Scalar("SELECT (SELECT COUNT(*) FROM StocktakeImportFile WHERE Id = @p0) + (SELECT COUNT(*) FROM StocktakeCount WHERE FileId = @p0)", fileId));
+            Assert.Equal(0L, service.Sql("SELECT (SELECT COUNT(*) FROM StocktakeImportFile WHERE Id = @p0) + (SELECT COUNT(*) FROM StocktakeCount WHERE FileId = @p0)", fileId));
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace Tests
             var time = JObject.FromObject(new { jobId = 10, timeId = 0, start = "2025-03-04 08:00", finish = "2025-03-04 16:30", hours = 8, breaks = 30, paidBreaks = 0, travelTime = 15, pdms = true, parkingExpenses = false, consumedJobPhaseId = 10, techId = 10 });
 
             token = (Guid)service.Post("SaveTime", token, time)["Token"];
-            time["timeId"] = service.Scalar("SELECT Id FROM TimeTravel").ToString();
+            time["timeId"] = service.Sql("SELECT Id FROM TimeTravel").ToString();
             time["finish"] = "2025-03-04 17:00";
             var reply = service.Get("GetTimes?jobId=10", (Guid)service.Post("SaveTime", token, time)["Token"]);
 
@@ -49,9 +49,9 @@ namespace Tests
 
             token = (Guid)service.Post("SaveTask", token, task)["Token"];
             token = (Guid)service.Post("SaveTask", token, task)["Token"];
-            task = JObject.FromObject(new { id = service.Scalar("SELECT MIN(Id) FROM Task"), jobId = 20, description = "Cables", statusId = 21, categoryId = 20, groupId = 20 });
+            task = JObject.FromObject(new { id = service.Sql("SELECT MIN(Id) FROM Task"), jobId = 20, description = "Cables", statusId = 21, categoryId = 20, groupId = 20 });
             token = (Guid)service.Post("SaveTask", token, task)["Token"];
-            var data = service.Get("GetTasks?jobId=20", (Guid)service.Post("DeleteTask", token, new { taskId = service.Scalar("SELECT MAX(Id) FROM Task") })["Token"])["Data"];
+            var data = service.Get("GetTasks?jobId=20", (Guid)service.Post("DeleteTask", token, new { taskId = service.Sql("SELECT MAX(Id) FROM Task") })["Token"])["Data"];
 
             var saved = data["tasks"].Single();
             Assert.Equal(new[] { "Cables", "AV", "L1", "Done", "tas Tester", "True" }, new[] { saved["Description"], saved["Category"]["name"], saved["Group"]["name"], saved["Status"]["name"], saved["UpdatedByUser"]["name"], saved["StatusFinal"] }.Select(v => (string)v));
