@@ -21,14 +21,18 @@ namespace Tests
         public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "telrevel-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string baseUrl;
 
-        public ServiceFixture()
+        public ServiceFixture() : this(null)
+        {
+        }
+
+        protected ServiceFixture(string webConfig)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            Stubs.Program.Start(port, DataDirectory);
+            Stubs.Program.Start(port, DataDirectory, webConfig);
             baseUrl = "http://127.0.0.1:" + port + "/Android.svc/";
         }
 

@@ -31,9 +31,9 @@ namespace Stubs
 
         /// <summary>
         /// Makes the database from the shipped schema when it does not exist, then serves the site in an
-        /// AppDomain whose configuration file is the site's web.config. Unload the domain to stop.
+        /// AppDomain whose configuration file is the site's web.config, or the one named. Unload the domain to stop.
         /// </summary>
-        public static AppDomain Start(int port, string dataDirectory)
+        public static AppDomain Start(int port, string dataDirectory, string webConfig = null)
         {
             var site = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(dataDirectory);
@@ -51,11 +51,11 @@ namespace Stubs
 
             // Mono's configuration reader knows no contentTypeMapper attribute: it is taken out of a copy
             // of web.config and set on the binding in code.
-            var config = XDocument.Load(Path.Combine(site, "Web.config"));
+            var config = XDocument.Load(webConfig ?? Path.Combine(site, "Web.config"));
             var mapper = config.Descendants("webHttpBinding").Descendants("binding").Attributes("contentTypeMapper").FirstOrDefault();
             var mapperType = mapper?.Value;
             mapper?.Remove();
-            var monoConfig = Path.Combine(site, "Web.mono.config");
+            var monoConfig = Path.Combine(dataDirectory, "Web.mono.config");
             config.Save(monoConfig);
 
             var domain = AppDomain.CreateDomain("Site", null, new AppDomainSetup() { ApplicationBase = site, ConfigurationFile = monoConfig });
