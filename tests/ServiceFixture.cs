@@ -75,13 +75,26 @@ namespace Tests
 
         private JToken Send(string pathAndQuery, Guid? token, string body)
         {
-            using (var client = new WebClient() { Encoding = Encoding.UTF8 })
+            using (var client = new Client() { Encoding = Encoding.UTF8 })
             {
                 if (token != null)
                     client.Headers["AuthenticationToken"] = token.ToString();
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 var reply = body == null ? client.DownloadString(baseUrl + pathAndQuery) : client.UploadString(baseUrl + pathAndQuery, body);
                 return JToken.Parse(reply);
+            }
+        }
+
+        /// <summary>
+        /// A client that opens a connection for each call: Mono's listener may drop one kept alive between calls.
+        /// </summary>
+        private class Client : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                var request = (HttpWebRequest)base.GetWebRequest(address);
+                request.KeepAlive = false;
+                return request;
             }
         }
 
