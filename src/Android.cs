@@ -216,7 +216,7 @@ namespace Telrevel.AndroidService
             // Attempts to log the user in using the details.
             using (TelrevelDataContext db = new TelrevelDataContext())
             {
-                user = db.Users.Where(u => u.Username == username && u.Deleted == false).FirstOrDefault();
+                user = db.Users.Where(u => u.Username == username && u.HashedPassword == hashedPassword && u.Deleted == false).FirstOrDefault();
 
                 // if the user exists
                 if (user != null)
@@ -244,7 +244,7 @@ namespace Telrevel.AndroidService
             // Attempts to log the user in using the details.
             using (TelrevelDataContext db = new TelrevelDataContext())
             {
-                user = db.Users.Where(u => u.Email == email && u.Deleted == false).FirstOrDefault();
+                user = db.Users.Where(u => u.Email == email && u.HashedPassword == hashedPassword && u.Deleted == false).FirstOrDefault();
                 
 
                 // if the user exists
@@ -1178,7 +1178,7 @@ namespace Telrevel.AndroidService
                     else
                     {
                         // Update the variation
-                        Logic.Variation.Update(variationId.Value, typeId, variationGroupId, variationCategoryId, "", notes, userId, hoursDesign, hoursPrewire, hoursFitoff, hoursProgramming, hoursPM, sellPriceToInstaller, amount);
+                        Logic.Variation.Update(variationId.Value, typeId, variationGroupId, variationCategoryId, "", notes, userId, hoursDesign, hoursPrewire, hoursFitoff, hoursProgramming, hoursPM, sellPriceToInstaller, database.Variations.Find(variationId.Value).ActualHours);
                     }
 
                     database.SaveChanges();
@@ -1358,8 +1358,8 @@ namespace Telrevel.AndroidService
                         database.SaveChanges();
                         var item = new {
                             PreviousStatus = new { Id = newStatus.Id, Name = newStatus.Name },
-                            MovePhase = new { Id = prev.Id, Name = prev.Name },
-                            Status = new { Id = next.Id, Name = next.Name }
+                            MovePhase = prev == null ? null : new { Id = prev.Id, Name = prev.Name },
+                            Status = next == null ? null : new { Id = next.Id, Name = next.Name }
             };
                         return APIResult<dynamic>.Success(item);
                     }
@@ -1497,7 +1497,7 @@ namespace Telrevel.AndroidService
             {
                 try
                 {
-                    var foundToken = database.MobileTokens.Where(x => x.UserId == passed_UserId).Select(t => t.Token).FirstOrDefault();
+                    var foundToken = database.MobileTokens.Where(x => x.UserId == userId).Select(t => t.Token).FirstOrDefault();
 
                     //get record with matching token
                     var token = Authentication.UpdateTokenExpiration(database, passed_UserId, foundToken);

@@ -142,8 +142,8 @@ namespace Telrevel.AndroidService
             if (Properties.Settings.Default.DisableTokenCycling)
                 return;
 
-            // A missing, unknown or expired token is left unchanged, so it goes back to the client
-            // as received.
+            // A missing, unknown or expired token, or one that a concurrent call has just replaced,
+            // is left unchanged, so it goes back to the client as received.
             var validationResult = Authentication.ValidateToken(token);
 
             if (validationResult == null)
@@ -153,6 +153,8 @@ namespace Telrevel.AndroidService
                     var replacementToken = Guid.NewGuid();
                     var oldToken = token;
                     var existingEntity = database.MobileTokens.FirstOrDefault(t => t.Token == oldToken);
+                    if (existingEntity == null)
+                        return;
                     var userId = existingEntity.UserId;
 
                     // Removal and insert are saved together, so the old token stops working once

@@ -21,6 +21,7 @@ namespace Tests
 
             Assert.Equal("Invalid username or password", (string)service.Get("ValidateUser?username=nobody", null)["ErrorMessage"]);
             Assert.Equal("Invalid username or password", (string)service.Get("ValidateUser?username=gone", null)["ErrorMessage"]);
+            Assert.Equal("Invalid username or password", (string)service.Get("ValidateUser?username=ann&hashedPassword=y", null)["ErrorMessage"]);
             var reply = service.Get("GetUserId", token);
             Assert.True((bool)reply["Succeeded"]);
             Assert.Equal(service.Sql("SELECT Id FROM User WHERE Username = 'ann'"), (long)reply["Data"]);
@@ -35,6 +36,7 @@ namespace Tests
             Assert.True((bool)reply["Data"]);
             Assert.InRange((DateTime)reply["TokenExpiration"], DateTime.Now.AddDays(27.9), DateTime.Now.AddDays(28.1));
             Assert.False((bool)service.Get("ValidateUserByEmailAddress?email=nobody@example.com", null)["Data"]);
+            Assert.False((bool)service.Get("ValidateUserByEmailAddress?email=bea@example.com&hashedPassword=y", null)["Data"]);
         }
 
         [Fact]
@@ -71,6 +73,8 @@ namespace Tests
             var reply = service.Post("RenewAuthenticationToken", token, new { userId = userId.ToString() });
             Assert.Equal(token, (Guid)reply["Token"]);
             Assert.InRange((DateTime)reply["TokenExpiration"], DateTime.Now.AddDays(27.9), DateTime.Now.AddDays(28.1));
+            service.SignIn("fay");
+            Assert.False((bool)service.Post("RenewAuthenticationToken", token, new { userId = service.Sql("SELECT Id FROM User WHERE Username = 'fay'").ToString() })["Succeeded"]);
         }
     }
 }

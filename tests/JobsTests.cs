@@ -55,6 +55,9 @@ namespace Tests
             var data = service.Post("ChangeJobStatus", service.SignIn("ida"), new { jobId = "4", statusId = "2" })["Data"];
             Assert.Equal(2L, service.Sql("SELECT StatusId FROM Job WHERE Id = 4"));
             Assert.Equal(new[] { "Prewire", "Design", "Fitoff" }, new[] { "PreviousStatus", "MovePhase", "Status" }.Select(k => (string)data[k]["Name"]));
+            var reply = service.Post("ChangeJobStatus", service.SignIn("ivy"), new { jobId = "4", statusId = "1" });
+            Assert.True((bool)reply["Succeeded"]);
+            Assert.True((bool)service.Post("ChangeJobStatus", (Guid)reply["Token"], new { jobId = "4", statusId = "3" })["Succeeded"]);
         }
 
         [Fact]

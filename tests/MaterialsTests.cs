@@ -57,7 +57,9 @@ namespace Tests
             var variation = "jobId=1&typeId=1&variationGroupId=1&variationCategoryId=1&notes=&quotedDesignHours=1&quotedPrewireHours=2&quotedFitoffHours=0&quotedCommissioningHours=0.5";
 
             Assert.Equal(350, (int)Call("SaveVariation", variation + "&quotedProjectManagementHours=0&variationId=0")["SellPriceToInstaller"]);
+            service.Sql("UPDATE Variation SET ActualHours = 3");
             Assert.Equal(450, (int)Call("SaveVariation", variation + "&quotedProjectManagementHours=1&variationId=1")["SellPriceToInstaller"]);
+            Assert.Equal("3", service.Sql("SELECT ActualHours FROM Variation").ToString());
             var row = Call("EditVariation", "jobId=1&id=1&variationGroupId=1&variationCategoryId=1&variationTypeId=1&notes=Edited&prewireHours=1&fitoffHours=1&programmingHours=0&designHours=0&projectManagementHours=0.5&actualHours=2");
             Assert.Equal("1 Edited 1 250", Join(row, "Id", "Notes", "FitoffHours", "SellPriceToInstaller"));
 

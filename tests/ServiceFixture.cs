@@ -59,7 +59,7 @@ namespace Tests
         {
             if (Sql("SELECT COUNT(*) FROM Role WHERE Id = 1").ToString() == "0")
                 Sql("INSERT INTO Role (Id, Name) VALUES (1, 'Administrator')");
-            Sql("INSERT INTO User (Username, Email, FirstName, LastName, Fullname, RoleId, Deleted) VALUES (@p0, @p0 || '@example.com', @p0, 'Tester', @p0 || ' Tester', 1, 0)", username);
+            Sql("INSERT INTO User (Username, Email, HashedPassword, FirstName, LastName, Fullname, RoleId, Deleted) VALUES (@p0, @p0 || '@example.com', 'x', @p0, 'Tester', @p0 || ' Tester', 1, 0)", username);
             return (Guid)Get("ValidateUser?username=" + username + "&hashedPassword=x", null)["Token"];
         }
 

@@ -8,6 +8,7 @@ CREATE TABLE User (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Username TEXT NOT NULL,
     Email TEXT,
+    HashedPassword TEXT,
     FirstName TEXT,
     LastName TEXT,
     Fullname TEXT,

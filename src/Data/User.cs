@@ -8,6 +8,7 @@ namespace Telrevel.Data
         public int Id { get; set; }
         public string Username { get; set; }
         public string Email { get; set; }
+        public string HashedPassword { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string Fullname { get; set; }
