@@ -44,13 +44,6 @@ namespace Telrevel.Logic
         }
     }
 
-    public class JobProductStatus
-    {
-        public int Id { get; set; }
-        public string Name { get; set; }
-        public string HexColour { get; set; }
-    }
-
     public class CreateUpdateMetaData
     {
         public string CreateUser { get; set; }
@@ -80,7 +73,7 @@ namespace Telrevel.Logic
         {
             using (var database = new TelrevelDataContext())
             {
-                return database.JobProductStatuses.Select(s => new JobProductStatus { Id = s.Id, Name = s.Name, HexColour = s.HexColour }).ToList();
+                return database.JobProductStatuses.ToList();
             }
         }
     }
@@ -104,7 +97,7 @@ namespace Telrevel.Logic
                         Id = jp.Id,
                         Product = p,
                         Cost = jp.Cost, Retail = jp.Retail, Quantity = (decimal?)jp.QuoteProduct.Quantity ?? 0, Used = jp.JobStockUsed, UsedStock = jp.AAStockUsed,
-                        Status = new JobProductStatus { Id = jp.JobProductStatus.Id, Name = jp.JobProductStatus.Name, HexColour = jp.JobProductStatus.HexColour },
+                        Status = jp.JobProductStatus,
                         CreateUpdateMetaData = new CreateUpdateMetaData { CreateUser = jp.CreateUser.Fullname, CreateTimestamp = jp.CreateTimestamp, UpdateUser = jp.UpdateUser.Fullname, UpdateTimestamp = jp.UpdateTimestamp },
                         Source = jp.QuoteProduct.Source,
                         MoneyworksJobSheetId = jp.Job.MoneyworksJobSheetId
