@@ -90,7 +90,7 @@ namespace Telrevel.AndroidService
                 phases = Logic.DTools.GetDtoolsPhases().Select(p => new { PhaseId = p.Id, Name = p.Name }).ToArray(),
                 currentJobPhase = jobPhase,
                 isBrandAdmin = Logic.User.GetCurrent().IsAllowed(Logic.Permission.CanApproveTime),
-                canUpdateTime = (job.Status as IdNamePair<int?>).Name != "Complete"
+                canUpdateTime = job.Status.Name != "Complete"
             };
 
             return APIResult<dynamic>.Success(returnVal);
@@ -134,7 +134,7 @@ namespace Telrevel.AndroidService
                     UpdateUser = i.CreateUpdateMetaData?.UpdateUser,
                     UpdateTimestamp = i.CreateUpdateMetaData?.UpdateTimestamp.ToString(),
                     IsBomProduct = i.Product.Deleted,
-                    IsVariationProduct = (i.Product.Brand as IdNamePair<int?>).Id != jobBrand.Id,
+                    IsVariationProduct = i.Product.Brand.Id != jobBrand.Id,
                     StockTransferredToAA = Utils.GetStockTransferredToAA(jobId, i.Product.Code),
                     JobPhase = i.JobPhase,
                     Cost = i.Cost,
@@ -1400,7 +1400,7 @@ namespace Telrevel.AndroidService
             var receivedFile = JsonConvert.DeserializeObject<Logic.ReturnTypes.StocktakeImportFile>(json.ToString());
             var scanData = receivedFile.scanData;
             // Only carry on if the file was added (i.e. the Id is greater than 0)
-            int fileId = (int)Stocktake.AddImportFile_App(receivedFile.Filename, scanData.Count(), Logic.User.GetCurrentUserId().Value, 1);
+            int fileId = Stocktake.AddImportFile_App(receivedFile.Filename, scanData.Count(), Logic.User.GetCurrentUserId().Value, 1);
 
             if (fileId > 0)
             {
