@@ -322,7 +322,7 @@ namespace Telrevel.AndroidService
             DateTime? nextAppointment = null;            
      
             string[] attendees = new string[] { };
-            object[] users = new object[] { };
+            object[] userLinks = new object[] { };
 
             bool workOnHold = false;
             bool poNumberRequired = false;
@@ -345,7 +345,7 @@ namespace Telrevel.AndroidService
                     && j.StatusId != 34
                     && j.Deleted == false);
 
-                users = jobs.Select(j => new { moneyworksJobSheetId = j.MoneyworksJobSheetId, link = "Job/" + j.Id, description = j.Description }).ToArray();
+                userLinks = jobs.Select(j => new { moneyworksJobSheetId = j.MoneyworksJobSheetId, link = "Job/" + j.Id, description = j.Description }).ToArray();
 
                 nextAppointment = context.CalendarAppointmentO365.Where(a => a.JobId == jobId && a.StartTimestamp > DateTime.Now).OrderBy(a => a.StartTimestamp).Select(a => a.StartTimestamp).FirstOrDefault();
                 if (nextAppointment == new DateTime())
@@ -422,12 +422,12 @@ namespace Telrevel.AndroidService
 
                 var jobStatus = Logic.JobStatus.Get(job.Status.Id.Value);
 
-                var nextStatus = context.JobStatus.FirstOrDefault(js => js.NextStatusId == job.Status.Id);
+                var previousStatus = context.JobStatus.FirstOrDefault(js => js.NextStatusId == job.Status.Id);
 
-                var js1 = context.JobStatus.Where(js => js.Id == jobStatus.NextStatus.Id).FirstOrDefault();
-                var nowStatus = js1 == null ? null : new { Id = js1.Id, Name = js1.Name };
+                var nextJobStatus = context.JobStatus.Where(js => js.Id == jobStatus.NextStatus.Id).FirstOrDefault();
+                var nextStatus = nextJobStatus == null ? null : new { Id = nextJobStatus.Id, Name = nextJobStatus.Name };
 
-                var var_item = new
+                var jobDetails = new
                 {
                     accountId = job.AccountId,
                     accountName = job.AccountName,
@@ -438,8 +438,8 @@ namespace Telrevel.AndroidService
                     description = job.Description,
                     jobType = job.Type.Name,
                     movePhase = new { Id = job.Status.Id, Name = job.Status.Name },
-                    status = nextStatus == null ? null : new { Id = nextStatus.Id, Name = nextStatus.Name },
-                    nextStatus = nowStatus,
+                    status = previousStatus == null ? null : new { Id = previousStatus.Id, Name = previousStatus.Name },
+                    nextStatus = nextStatus,
                     siteAddress1 = Site.FromCrm(job.SiteId, true).SiteAddress1,
                     siteAddress2 = Site.FromCrm(job.SiteId, true).SiteAddress2,
                     siteAddress3 = Site.FromCrm(job.SiteId, true).SiteAddress3,
@@ -475,7 +475,7 @@ namespace Telrevel.AndroidService
                     completion = site == null || site.New_CompletionDate == null ? (string)null : String.Format("{0:dd-MM-yyyy}", ((DateTime)site.New_CompletionDate).ToLocalTime()),
                     siteSystemAnniversaryDate = String.Format("{0:dd-MM-yyyy}", sspcadetails.SiteSystemAnniversaryDate),
                     isDup = job.Status.Id == 34,
-                    userLinks = users,
+                    userLinks = userLinks,
                     workOnHold = workOnHold,
                     poNumberRequired = poNumberRequired,
                     grossProfitData = grossProfitData,
@@ -484,7 +484,7 @@ namespace Telrevel.AndroidService
 
                 return APIResult<object>.Success(new object[]
                 {
-                    var_item
+                    jobDetails
                 });
             }
         }
