@@ -591,7 +591,6 @@ namespace Telrevel.AndroidService
             }
             else
             {
-                int userid = (int)userId;
                 string userFullName = Logic.User.GetName(userId);
                 bool isadmin = Logic.User.GetRoleId(userId) == 1 ? true : false;
                 var tup = new
@@ -638,9 +637,9 @@ namespace Telrevel.AndroidService
             {
                 return (result);
             }
-            var job = Job.GetJobBrand(jobId);
+            var jobBrand = Job.GetJobBrand(jobId);
 
-            var products = Logic.Products.GetList(job.Id);
+            var products = Logic.Products.GetList(jobBrand.Id);
 
             var types = Variations.GetTypeList().Select(s => new { id = s.Id, name = s.Name }).ToArray();
             var categories = Task.GetCategoryList().Select(c => new { id = c.Id, name = c.Name }).ToArray();
@@ -693,8 +692,8 @@ namespace Telrevel.AndroidService
                 // get the list of sites for this account
                 using (CrmServiceContext ctx = CrmHelper.GetContext())
                 {
-                    var sitesc = ctx.New_SiteDetailSet.Where(s => s.New_SiteInfoId.Id == accountId).OrderBy(s => s.New_SiteDetails).Select(s => new { Id = s.New_SiteDetailId, AccountName = s.New_SiteInfoId.Name, Address1 = s.New_siteaddress1, Address2 = s.New_siteaddress2 }).ToArray();
-                    sites.AddRange(sitesc.Select(s => new { Id = s.Id.ToString(), Name = "Site: " + Logic.Site.GetName(s.AccountName, s.Address1, s.Address2) }).ToArray());
+                    var crmSites = ctx.New_SiteDetailSet.Where(s => s.New_SiteInfoId.Id == accountId).OrderBy(s => s.New_SiteDetails).Select(s => new { Id = s.New_SiteDetailId, AccountName = s.New_SiteInfoId.Name, Address1 = s.New_siteaddress1, Address2 = s.New_siteaddress2 }).ToArray();
+                    sites.AddRange(crmSites.Select(s => new { Id = s.Id.ToString(), Name = "Site: " + Logic.Site.GetName(s.AccountName, s.Address1, s.Address2) }).ToArray());
                 }
 
                 var results = new
@@ -1557,7 +1556,7 @@ namespace Telrevel.AndroidService
         [WebGet]
         public object GetMyStocktakeImportFiles(int userId)
         {
-            APIResult<dynamic> result = APIResult<dynamic>.ValidateToken(out int? Useruserid);
+            APIResult<dynamic> result = APIResult<dynamic>.ValidateToken(out int? currentUserId);
 
             if (result != null)
             {
