@@ -1100,7 +1100,7 @@ namespace Telrevel.AndroidService
             var request = JsonConvert.DeserializeObject<Dictionary<string, string>>(json.ToString());
             int jobId = Convert.ToInt32(request["jobId"]);
             int variationId = Convert.ToInt32(request["id"]);
-            int? variationGroupId = Convert.ToInt32(request["variationGroupId"]); ;
+            int? variationGroupId = Convert.ToInt32(request["variationGroupId"]);
             int variationCategoryId = Convert.ToInt32(request["variationCategoryId"]);
             int typeId = Convert.ToInt32(request["variationTypeId"]);
             string notes = request["notes"];
@@ -1158,7 +1158,6 @@ namespace Telrevel.AndroidService
             decimal hoursFitoff = Convert.ToDecimal(request["quotedFitoffHours"]);
             decimal hoursProgramming = Convert.ToDecimal(request["quotedCommissioningHours"]);
             decimal hoursPM = Convert.ToDecimal(request["quotedProjectManagementHours"]);
-            decimal amount = 0;
             int? variationId = Convert.ToInt32(request["variationId"]);
 
             // Save info to db
